@@ -30,9 +30,9 @@ internal unsafe partial class Module1
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+	internal static unsafe void* __onexitbegin_app_domain;
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitend_app_domain;
+	internal static unsafe void* __onexitend_app_domain;
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -40,7 +40,7 @@ internal unsafe partial class Module1
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern void _amsg_exit(int p0);
 
 	[SuppressUnmanagedCodeSecurity]
@@ -49,206 +49,214 @@ internal unsafe partial class Module1
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	public static extern void Sleep(uint p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-	public static extern void ThrowModuleLoadException(string p0, Exception p1);
+	public static void ThrowModuleLoadException(string p0, Exception p1)
+	{
+		throw new b.ModuleLoadException(p0, p1);
+	}
+
+	[SuppressUnmanagedCodeSecurity]
+	public static void ThrowModuleLoadException(string p0)
+	{
+		throw new b.ModuleLoadException(p0, null);
+	}
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-	public static extern void ThrowModuleLoadException(string p0);
-
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern void InvokeNativeRoutine();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-	public static extern void ThrowNestedModuleLoadException(Exception p0, Exception p1);
+	public static void ThrowNestedModuleLoadException(Exception p0, Exception p1)
+	{
+		// p1 is null when what the clean-up threw was not an Exception.
+		throw new b.ModuleLoadException("The C++ module failed to load, and the clean-up after it failed too: " +
+		                                 (p1 != null ? p1.Message : "an object that is not an Exception was thrown") + "\n", p0);
+	}
+
+	[SuppressUnmanagedCodeSecurity]
+	public static void RegisterModuleUninitializer(EventHandler p0)
+	{
+		AppDomain.CurrentDomain.DomainUnload += p0;
+		AppDomain.CurrentDomain.ProcessExit += p0;
+	}
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-	public static extern void RegisterModuleUninitializer(EventHandler p0);
-
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern void _cexit();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void* _encode_pointer(void* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void* _decode_pointer(void* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void* _encoded_null();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe std.j* StringConstruct(std.j* p0, std.j* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe void StringDestruct(std.j* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe sbyte* StringCStr(std.j* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void* @new(uint p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void delete(void* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void FreeMemory(void* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe std.exception* ExceptionConstruct(std.exception* p0, std.exception* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe void ExceptionDestruct(std.exception* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern void terminate();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe std.j* StringConstruct(std.j* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe std.j* StringAssign(std.j* p0, sbyte* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe int StringCompare(std.j* p0, sbyte* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void* AllocateMemory(uint p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe sbyte* strchr(sbyte* p0, int p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe int vsprintf_s(sbyte* p0, uint p1, sbyte* p2, sbyte* p3);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern void exit(int p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe _iobuf* __iob_func();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern int isdigit(int p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern double ceil(double p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe int atoi(sbyte* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe int _itoa_s(int p0, sbyte* p1, uint p2, int p3);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe std.j* StringConstruct(std.j* p0, sbyte* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	public static extern unsafe std.exception* ExceptionConstruct(std.exception* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern void _invalid_parameter_noinfo();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern int __CxxQueryExceptionSize();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe int __CxxDetectRethrow(void* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[DllImport("msvcr90", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
 	[return: MarshalAs(UnmanagedType.U1)]
