@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace SelneTec
 {
     /// <summary>
@@ -5,6 +7,9 @@ namespace SelneTec
     /// </summary>
     public class Selmenex
     {
+        // Mono starts a module when it compiles one of the module's methods, and an inlined
+        // constructor is not compiled as one.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public Selmenex()
         {
         }
