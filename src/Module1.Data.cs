@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 internal unsafe partial class Module1
 {
 	/// <summary>
@@ -38,16 +36,12 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>
-	/// Frees *num, if any, and sets it to null. Like every number pointer it is held in 4 bytes.
+	/// Frees *num, if any, and sets it to null. A number pointer is held in 4 bytes like a
+	/// ByteArray's data pointer, which FreeByteArray frees and clears just so.
 	/// </summary>
 	internal static unsafe void gy(MyBCMath* t, bc_struct** num)
 	{
-		uint value = (uint)(*(int*)num);
-		if (value != 0U)
-		{
-			FreeMemory((void*)value);
-		}
-		*(int*)num = 0;
+		FreeByteArray((ByteArray*)num);
 	}
 
 	/// <summary>
