@@ -40,7 +40,7 @@ internal unsafe partial class Module1
 	[ModuleInitializer]
 	internal static unsafe void StartModule()
 	{
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		ConstructLanguageSupport(&languageSupport);
 		try
 		{
@@ -81,7 +81,7 @@ internal unsafe partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void fc(b.LanguageSupport* t)
+	internal static unsafe void fc(CrtImplementationDetails.LanguageSupport* t)
 	{
 		// Managed code may not start while a native DllMain call is under way.
 		if (!CheckNativeReason())
@@ -91,27 +91,27 @@ internal unsafe partial class Module1
 		domainFlag = AppDomain.CurrentDomain.IsDefaultAppDomain();
 		if (IsInitializationNeeded())
 		{
-			progressStateA = b.Progress.State.Started;
+			progressStateA = CrtImplementationDetails.Progress.State.Started;
 			InitializeDefaultDomain(t);
-			progressStateA = b.Progress.State.Finished;
+			progressStateA = CrtImplementationDetails.Progress.State.Finished;
 		}
 		if (el() && !bn)
 		{
-			SetHandleTarget((c*)t, "The C++ module failed to load during process initialization.\n");
-			progressStateB = b.Progress.State.Started;
+			SetHandleTarget((gcroot*)t, "The C++ module failed to load during process initialization.\n");
+			progressStateB = CrtImplementationDetails.Progress.State.Started;
 			_initatexit_m();
 			RegisterAtExit();
 			bn = true;
-			progressStateB = b.Progress.State.Finished;
+			progressStateB = CrtImplementationDetails.Progress.State.Finished;
 		}
-		SetHandleTarget((c*)t, "The C++ module failed to load during appdomain initialization.\n");
-		progressStateC = b.Progress.State.Started;
+		SetHandleTarget((gcroot*)t, "The C++ module failed to load during appdomain initialization.\n");
+		progressStateC = CrtImplementationDetails.Progress.State.Started;
 		_initatexit_app_domain();
-		progressStateC = b.Progress.State.Finished;
+		progressStateC = CrtImplementationDetails.Progress.State.Finished;
 		initializedFlag = 1;
-		progressStateD = b.Progress.State.Started;
+		progressStateD = CrtImplementationDetails.Progress.State.Started;
 		RegisterUnloadEvents(t);
-		progressStateD = b.Progress.State.Finished;
+		progressStateD = CrtImplementationDetails.Progress.State.Finished;
 	}
 
 	[DebuggerStepThrough]

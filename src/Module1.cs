@@ -12,17 +12,17 @@ internal unsafe partial class Module1
 	[FixedAddressValueType]
 	internal static int uninitializedFlag;
 	[FixedAddressValueType]
-	internal static b.Progress.State progressStateA;
+	internal static CrtImplementationDetails.Progress.State progressStateA;
 	[FixedAddressValueType]
 	internal static bool domainFlag;
 	[FixedAddressValueType]
-	internal static b.Progress.State progressStateB;
+	internal static CrtImplementationDetails.Progress.State progressStateB;
 	[FixedAddressValueType]
 	internal static int initializedFlag;
 	[FixedAddressValueType]
-	internal static b.Progress.State progressStateC;
+	internal static CrtImplementationDetails.Progress.State progressStateC;
 	[FixedAddressValueType]
-	internal static b.Progress.State progressStateD;
+	internal static CrtImplementationDetails.Progress.State progressStateD;
 	[FixedAddressValueType]
 	internal static unsafe void* lockHandle;
 	[FixedAddressValueType]
@@ -55,13 +55,13 @@ internal unsafe partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public static void ThrowModuleLoadException(string p0, Exception p1)
 	{
-		throw new b.ModuleLoadException(p0, p1);
+		throw new CrtImplementationDetails.ModuleLoadException(p0, p1);
 	}
 
 	[SuppressUnmanagedCodeSecurity]
 	public static void ThrowModuleLoadException(string p0)
 	{
-		throw new b.ModuleLoadException(p0, null);
+		throw new CrtImplementationDetails.ModuleLoadException(p0, null);
 	}
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -73,7 +73,7 @@ internal unsafe partial class Module1
 	public static void ThrowNestedModuleLoadException(Exception p0, Exception p1)
 	{
 		// p1 is null when what the clean-up threw was not an Exception.
-		throw new b.ModuleLoadException("The C++ module failed to load, and the clean-up after it failed too: " +
+		throw new CrtImplementationDetails.ModuleLoadException("The C++ module failed to load, and the clean-up after it failed too: " +
 		                                 (p1 != null ? p1.Message : "an object that is not an Exception was thrown") + "\n", p0);
 	}
 
@@ -107,17 +107,17 @@ internal unsafe partial class Module1
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	public static extern unsafe std.j* StringConstruct(std.j* p0, std.j* p1);
+	public static extern unsafe std.basic_string* StringConstruct(std.basic_string* p0, std.basic_string* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	public static extern unsafe void StringDestruct(std.j* p0);
+	public static extern unsafe void StringDestruct(std.basic_string* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	public static extern unsafe sbyte* StringCStr(std.j* p0);
+	public static extern unsafe sbyte* StringCStr(std.basic_string* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
@@ -157,17 +157,17 @@ internal unsafe partial class Module1
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	public static extern unsafe std.j* StringConstruct(std.j* p0);
+	public static extern unsafe std.basic_string* StringConstruct(std.basic_string* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	public static extern unsafe std.j* StringAssign(std.j* p0, sbyte* p1);
+	public static extern unsafe std.basic_string* StringAssign(std.basic_string* p0, sbyte* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	public static extern unsafe int StringCompare(std.j* p0, sbyte* p1);
+	public static extern unsafe int StringCompare(std.basic_string* p0, sbyte* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -217,7 +217,7 @@ internal unsafe partial class Module1
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcr90", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	public static extern unsafe std.j* StringConstruct(std.j* p0, sbyte* p1);
+	public static extern unsafe std.basic_string* StringConstruct(std.basic_string* p0, sbyte* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
@@ -300,34 +300,34 @@ internal unsafe partial class Module1
 
 	internal static void ResetProgressStateC()
 	{
-		progressStateC = (b.Progress.State)0;
+		progressStateC = (CrtImplementationDetails.Progress.State)0;
 	}
 
 	internal static void ResetProgressStateB()
 	{
-		progressStateB = (b.Progress.State)0;
+		progressStateB = (CrtImplementationDetails.Progress.State)0;
 	}
 
 	internal static void ResetProgressStateD()
 	{
-		progressStateD = (b.Progress.State)0;
+		progressStateD = (CrtImplementationDetails.Progress.State)0;
 	}
 
 	internal static void ResetProgressStateA()
 	{
-		progressStateA = (b.Progress.State)0;
+		progressStateA = (CrtImplementationDetails.Progress.State)0;
 	}
 
-	internal static unsafe void InitializeDefaultDomain(b.LanguageSupport* t)
+	internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* t)
 	{
-		SetHandleTarget((c*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetHandleTarget((gcroot*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		eo();
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* t)
+	internal static unsafe void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* t)
 	{
-		SetHandleTarget((c*)t, "The C++ module failed to load during registration for the unload events.\n");
+		SetHandleTarget((gcroot*)t, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(DomainUnload);
 	}
 
@@ -376,7 +376,7 @@ internal unsafe partial class Module1
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void Cleanup(b.LanguageSupport* t, Exception innerException)
+	internal static unsafe void Cleanup(CrtImplementationDetails.LanguageSupport* t, Exception innerException)
 	{
 		try
 		{
@@ -400,7 +400,7 @@ internal unsafe partial class Module1
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void Initialize(b.LanguageSupport* t)
+	internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* t)
 	{
 		bool flag = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
@@ -408,7 +408,7 @@ internal unsafe partial class Module1
 		{
 			// Each startup stage stores its own failure message in the handle, and the catch
 			// blocks report whichever was set last.
-			SetHandleTarget((c*)t, "The C++ module failed to load.\n");
+			SetHandleTarget((gcroot*)t, "The C++ module failed to load.\n");
 			// The increment and the flag sit in a constrained finally so a thread abort cannot
 			// land between them. Cleanup then decrements bq only when it really was incremented.
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -429,7 +429,7 @@ internal unsafe partial class Module1
 				// Undo the count taken above before reporting the load failure.
 				Cleanup(t, exception);
 			}
-			ThrowModuleLoadException(GetHandleTarget((c*)t), exception);
+			ThrowModuleLoadException(GetHandleTarget((gcroot*)t), exception);
 		}
 		catch
 		{
@@ -437,19 +437,19 @@ internal unsafe partial class Module1
 			{
 				Cleanup(t, null);
 			}
-			ThrowModuleLoadException(GetHandleTarget((c*)t), null);
+			ThrowModuleLoadException(GetHandleTarget((gcroot*)t), null);
 		}
 	}
 
-	internal static unsafe b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* t)
+	internal static unsafe CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* t)
 	{
-		AllocHandle((c*)t);
+		AllocHandle((gcroot*)t);
 		return t;
 	}
 
-	internal static unsafe void DestroyLanguageSupport(b.LanguageSupport* t)
+	internal static unsafe void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* t)
 	{
-		FreeHandle((c*)t);
+		FreeHandle((gcroot*)t);
 	}
 
 	/// <summary>
@@ -457,7 +457,7 @@ internal unsafe partial class Module1
 	/// process. The handle starts with a null target that SetHandleTarget fills in later.
 	/// </summary>
 	[DebuggerStepThrough]
-	internal static unsafe c* AllocHandle(c* t)
+	internal static unsafe gcroot* AllocHandle(gcroot* t)
 	{
 		IntPtr value = (IntPtr)GCHandle.Alloc(null);
 		*(int*)t = (int)value;
@@ -465,7 +465,7 @@ internal unsafe partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void FreeHandle(c* t)
+	internal static unsafe void FreeHandle(gcroot* t)
 	{
 		IntPtr value = new IntPtr(*(int*)t);
 		GCHandle gchandle = (GCHandle)value;
@@ -475,7 +475,7 @@ internal unsafe partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe c* SetHandleTarget(c* u, string t)
+	internal static unsafe gcroot* SetHandleTarget(gcroot* u, string t)
 	{
 		IntPtr value = new IntPtr(*(int*)u);
 		GCHandle gchandle = (GCHandle)value;
@@ -483,7 +483,7 @@ internal unsafe partial class Module1
 		return u;
 	}
 
-	internal static unsafe string GetHandleTarget(c* t)
+	internal static unsafe string GetHandleTarget(gcroot* t)
 	{
 		IntPtr value = new IntPtr(*(int*)t);
 		GCHandle gchandle = (GCHandle)value;
@@ -618,13 +618,13 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static unsafe sbyte* GetLogicErrorMessage(std.logic_error* t)
 	{
-		return StringCStr((std.j*)((byte*)t + 12));
+		return StringCStr((std.basic_string*)((byte*)t + 12));
 	}
 
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	/// <summary>
@@ -1002,7 +1002,7 @@ internal unsafe partial class Module1
 		delete((void*)*(int*)t);
 	}
 
-	internal static unsafe void DeallocateNode(std.at* t, std.ar._Node* _Ptr, uint __unnamed001)
+	internal static unsafe void DeallocateNode(std.allocator* t, std.ar._Node* _Ptr, uint __unnamed001)
 	{
 		delete(_Ptr);
 	}

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// A GCHandle value in 4 bytes.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct c
+internal struct gcroot
 {
 }
 

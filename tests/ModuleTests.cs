@@ -67,7 +67,7 @@ public unsafe class ModuleTests
             Module1.ResetProgressStateB();
             Module1.ResetProgressStateC();
             Module1.ResetProgressStateD();
-            b.LanguageSupport support;
+            CrtImplementationDetails.LanguageSupport support;
             Module1.ConstructLanguageSupport(&support);
             Module1.Initialize(&support);
             Module1.DestroyLanguageSupport(&support);

@@ -7,7 +7,7 @@ namespace std
     /// pointer to it at the start of buffer.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal unsafe struct j
+    internal unsafe struct basic_string
     {
         internal fixed sbyte buffer[16];
         internal uint size;
@@ -26,7 +26,7 @@ namespace std
     internal struct logic_error
     {
         [FieldOffset(12)]
-        internal j message;
+        internal basic_string message;
     }
 
     /// <summary>
@@ -40,7 +40,7 @@ namespace std
     /// <summary>
     /// An allocator, with no state.
     /// </summary>
-    internal struct at
+    internal struct allocator
     {
     }
 

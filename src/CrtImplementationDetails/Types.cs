@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Holds the handle to the message that a failed start-up stage reports.
@@ -9,7 +9,7 @@ namespace b
     [StructLayout(LayoutKind.Sequential, Size = 4)]
     internal struct LanguageSupport
     {
-        private c message;
+        private gcroot message;
     }
 
     internal static class Progress
