@@ -4,7 +4,7 @@ internal unsafe partial class Module1
 	/// Gives t a copy of length bytes of source and a terminator, frees the buffer it had and
 	/// sets its length.
 	/// </summary>
-	internal static unsafe void gw(ByteArray* t, sbyte* source, int length)
+	internal static unsafe void AssignBytes(ByteArray* t, sbyte* source, int length)
 	{
 		sbyte* buffer = (sbyte*)AllocateMemory((uint)length + 1U);
 		for (int i = 0; i < length; i++)
@@ -21,7 +21,7 @@ internal unsafe partial class Module1
 	/// A new non-negative number of length integer and scale fraction digits, all 0. Its digits
 	/// follow it in the same block, so freeing the number frees them too.
 	/// </summary>
-	internal static unsafe bc_struct* hc(MyBCMath* t, int length, int scale)
+	internal static unsafe bc_struct* NewNumber(MyBCMath* t, int length, int scale)
 	{
 		int size = 24 + length + scale;
 		byte* num = (byte*)AllocateMemory((uint)size);
@@ -39,7 +39,7 @@ internal unsafe partial class Module1
 	/// Frees *num, if any, and sets it to null. A number pointer is held in 4 bytes like a
 	/// ByteArray's data pointer, which FreeByteArray frees and clears just so.
 	/// </summary>
-	internal static unsafe void gy(MyBCMath* t, bc_struct** num)
+	internal static unsafe void FreeNumber(MyBCMath* t, bc_struct** num)
 	{
 		FreeByteArray((ByteArray*)num);
 	}
@@ -49,9 +49,9 @@ internal unsafe partial class Module1
 	/// digits, of which at most scale are kept. Leading integer zeros go, but one integer digit
 	/// always stays; a zero is never negative, and a text that is no such number gives zero.
 	/// </summary>
-	internal static unsafe void ha(MyBCMath* t, bc_struct** num, sbyte* str, int scale)
+	internal static unsafe void ParseNumber(MyBCMath* t, bc_struct** num, sbyte* str, int scale)
 	{
-		gy(t, num);
+		FreeNumber(t, num);
 		sbyte* ptr = str;
 		bool negative = *ptr == 45;
 		if (*ptr == 43 || *ptr == 45)
@@ -84,14 +84,14 @@ internal unsafe partial class Module1
 		// Anything left over, or no digit at all, is no number.
 		if (*ptr != 0 || !anyDigit && digits == 0)
 		{
-			*(int*)num = (int)hc(t, 1, 0);
+			*(int*)num = (int)NewNumber(t, 1, 0);
 			return;
 		}
 		if (digits > scale)
 		{
 			digits = scale;
 		}
-		bc_struct* result = hc(t, length == 0 ? 1 : length, digits);
+		bc_struct* result = NewNumber(t, length == 0 ? 1 : length, digits);
 		sbyte* target = (sbyte*)*(int*)((byte*)result + 20) + (length == 0 ? 1 : 0);
 		for (int i = 0; i < length; i++)
 		{

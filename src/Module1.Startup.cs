@@ -14,23 +14,23 @@ internal unsafe partial class Module1
 	internal static uint __native_vcclrit_reason = uint.MaxValue;
 	[FixedAddressValueType]
 	internal static __enative_startup_state __native_startup_state;
-	// bn: per-process start-up done; bp: native start-up done; bt: this module ran the native
-	// start-up, so it owes _cexit; bq: how many domains have started the module.
+	// ranNativeStartup: this module ran the native start-up, so it owes _cexit; domainCount: how
+	// many domains have started the module.
 	[FixedAddressValueType]
-	internal static bool bn;
+	internal static bool perProcessInitialized;
 	[FixedAddressValueType]
-	internal static bool bp;
+	internal static bool nativeInitialized;
 	[FixedAddressValueType]
-	internal static bool bt;
+	internal static bool ranNativeStartup;
 	[FixedAddressValueType]
-	internal static int bq;
+	internal static int domainCount;
 	// The encoded begin and end of the per-process exit list, and its capacity.
 	[FixedAddressValueType]
-	internal static unsafe void* bz;
+	internal static unsafe void* __onexitbegin_m;
 	[FixedAddressValueType]
-	internal static unsafe void* ca;
+	internal static unsafe void* __onexitend_m;
 	[FixedAddressValueType]
-	internal static uint bx;
+	internal static uint __exit_list_size;
 	[FixedAddressValueType]
 	internal static RSABCMath globalRsaMath;
 
@@ -55,7 +55,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The module has one per-process initializer, RegisterAtExit.
 	/// </summary>
-	internal static bool el()
+	internal static bool HasPerProcessInitializers()
 	{
 		return true;
 	}
@@ -63,25 +63,25 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The module has no native initializers.
 	/// </summary>
-	internal static bool em()
+	internal static bool HasNativeInitializers()
 	{
 		return false;
 	}
 
 	// Every static of Module1 belongs to one domain, so the domain at hand is the one whose state
 	// these two set up and clear.
-	internal static unsafe void eo()
+	internal static unsafe void RunDefaultDomainCallback()
 	{
 		DefaultDomainCallback(null);
 	}
 
-	internal static unsafe void ff()
+	internal static unsafe void RunProcessExitCleanup()
 	{
 		ProcessExitCleanup(null);
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void fc(CrtImplementationDetails.LanguageSupport* t)
+	internal static unsafe void RunStartupStages(CrtImplementationDetails.LanguageSupport* t)
 	{
 		// Managed code may not start while a native DllMain call is under way.
 		if (!CheckNativeReason())
@@ -95,13 +95,13 @@ internal unsafe partial class Module1
 			InitializeDefaultDomain(t);
 			progressStateA = CrtImplementationDetails.Progress.State.Finished;
 		}
-		if (el() && !bn)
+		if (HasPerProcessInitializers() && !perProcessInitialized)
 		{
 			SetHandleTarget((gcroot*)t, "The C++ module failed to load during process initialization.\n");
 			progressStateB = CrtImplementationDetails.Progress.State.Started;
 			_initatexit_m();
 			RegisterAtExit();
-			bn = true;
+			perProcessInitialized = true;
 			progressStateB = CrtImplementationDetails.Progress.State.Finished;
 		}
 		SetHandleTarget((gcroot*)t, "The C++ module failed to load during appdomain initialization.\n");
@@ -115,29 +115,29 @@ internal unsafe partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void fq(object value)
+	internal static unsafe void CreateLockHandle(object value)
 	{
 		lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
 	[DebuggerStepThrough]
-	internal static object fr()
+	internal static object GetLockObject()
 	{
 		ValueType handle = GetLockHandle();
 		return handle != null ? ((GCHandle)handle).Target : null;
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void fs()
+	internal static unsafe void FreeLockHandle()
 	{
 		((GCHandle)GetLockHandle()).Free();
 		lockHandle = null;
 	}
 
 	/// <summary>
-	/// Appends func to the per-process exit list under the lock. bx counts the four-byte entries
-	/// that _initatexit_m made room for, so a pointer-sized entry may take two. Returns 0, or -1
-	/// when there is no lock or the list could not grow.
+	/// Appends func to the per-process exit list under the lock. __exit_list_size counts the
+	/// four-byte entries that _initatexit_m made room for, so a pointer-sized entry may take two.
+	/// Returns 0, or -1 when there is no lock or the list could not grow.
 	/// </summary>
 	[DebuggerStepThrough]
 	internal static unsafe int _atexit_m(delegate*<void> func)
@@ -147,17 +147,17 @@ internal unsafe partial class Module1
 		{
 			try
 			{
-				void** begin = (void**)_decode_pointer(bz);
-				long used = (byte*)_decode_pointer(ca) - (byte*)begin;
-				if (used + sizeof(void*) > bx * 4L)
+				void** begin = (void**)_decode_pointer(__onexitbegin_m);
+				long used = (byte*)_decode_pointer(__onexitend_m) - (byte*)begin;
+				if (used + sizeof(void*) > __exit_list_size * 4L)
 				{
-					begin = (void**)Marshal.ReAllocHGlobal((IntPtr)begin, (IntPtr)(bx * 8L)).ToPointer();
-					bx *= 2u;
-					bz = _encode_pointer(begin);
+					begin = (void**)Marshal.ReAllocHGlobal((IntPtr)begin, (IntPtr)(__exit_list_size * 8L)).ToPointer();
+					__exit_list_size *= 2u;
+					__onexitbegin_m = _encode_pointer(begin);
 				}
 				void** end = (void**)((byte*)begin + used);
 				*end = _encode_pointer(func);
-				ca = _encode_pointer(end + 1);
+				__onexitend_m = _encode_pointer(end + 1);
 				result = 0;
 			}
 			catch (OutOfMemoryException)
@@ -174,7 +174,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Registered by RegisterAtExit: destroys the module's global RSABCMath.
 	/// </summary>
-	internal static unsafe void gm()
+	internal static unsafe void DestroyGlobalRsaMath()
 	{
 		fixed (RSABCMath* math = &globalRsaMath)
 		{
@@ -184,7 +184,7 @@ internal unsafe partial class Module1
 
 	internal static unsafe void _exit_callback()
 	{
-		RunExitList(ref bz, ref ca);
+		RunExitList(ref __onexitbegin_m, ref __onexitend_m);
 	}
 
 	internal static unsafe void _app_exit_callback()

@@ -279,8 +279,8 @@ internal unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInitializationNeeded()
 	{
-		return el() && !bn ||
-		        em() && !bp && (int)__native_startup_state == 0;
+		return HasPerProcessInitializers() && !perProcessInitialized ||
+		        HasNativeInitializers() && !nativeInitialized && (int)__native_startup_state == 0;
 	}
 
 	internal static void ResetInitializedFlag()
@@ -321,7 +321,7 @@ internal unsafe partial class Module1
 	internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* t)
 	{
 		SetHandleTarget((gcroot*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		eo();
+		RunDefaultDomainCallback();
 	}
 
 	[DebuggerStepThrough]
@@ -337,20 +337,21 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>
-	/// _cexit runs only if bt was set. The startup state goes back to 0 and bn and bp are cleared,
-	/// so IsInitializationNeeded sees the module as not started.
+	/// _cexit runs only if ranNativeStartup was set. The startup state goes back to 0 and
+	/// perProcessInitialized and nativeInitialized are cleared, so IsInitializationNeeded sees the
+	/// module as not started.
 	/// </summary>
 	internal static unsafe int ProcessExitCleanup(void* cookie)
 	{
 		_exit_callback();
-		bn = false;
-		if (bt)
+		perProcessInitialized = false;
+		if (ranNativeStartup)
 		{
 			_cexit();
 			__native_startup_state = (__enative_startup_state)0;
-			bt = false;
+			ranNativeStartup = false;
 		}
-		bp = false;
+		nativeInitialized = false;
 		return 0;
 	}
 
@@ -363,13 +364,13 @@ internal unsafe partial class Module1
 		if (initializedFlag != 0 &&
 		    Interlocked.Exchange(ref uninitializedFlag, 1) == 0)
 		{
-			// bq is decremented before the callbacks run, and ff runs only for the caller that
-			// released the last count.
-			bool last = Interlocked.Decrement(ref bq) == 0;
+			// domainCount is decremented before the callbacks run, and RunProcessExitCleanup runs only
+			// for the caller that released the last count.
+			bool last = Interlocked.Decrement(ref domainCount) == 0;
 			_app_exit_callback();
 			if (last)
 			{
-				ff();
+				RunProcessExitCleanup();
 			}
 		}
 	}
@@ -382,10 +383,10 @@ internal unsafe partial class Module1
 		{
 			// Same release order as DomainUnload; any failure here is reported together with the
 			// original load exception.
-			bool u = Interlocked.Decrement(ref bq) == 0;
+			bool u = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallback();
 			if (u) {
-				ff();
+				RunProcessExitCleanup();
 			}
 		}
 		catch (Exception exception)
@@ -410,17 +411,18 @@ internal unsafe partial class Module1
 			// blocks report whichever was set last.
 			SetHandleTarget((gcroot*)t, "The C++ module failed to load.\n");
 			// The increment and the flag sit in a constrained finally so a thread abort cannot
-			// land between them. Cleanup then decrements bq only when it really was incremented.
+			// land between them. Cleanup then decrements domainCount only when it really was
+			// incremented.
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 			}
 			finally
 			{
-				Interlocked.Increment(ref bq);
+				Interlocked.Increment(ref domainCount);
 				flag = true;
 			}
-			fc(t);
+			RunStartupStages(t);
 		}
 		catch (Exception exception)
 		{
@@ -508,12 +510,12 @@ internal unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockCreated()
 	{
-		return fr() != null;
+		return GetLockObject() != null;
 	}
 
 	/// <summary>
 	/// lockCount counts users of the shared lock. The first reference creates the lock object
-	/// through fq and restarts the count at 0 before incrementing.
+	/// through CreateLockHandle and restarts the count at 0 before incrementing.
 	/// </summary>
 	[DebuggerStepThrough]
 	internal static unsafe void AddLockReference()
@@ -522,7 +524,7 @@ internal unsafe partial class Module1
 		{
 			object value = new object();
 			lockHandle = null;
-			fq(value);
+			CreateLockHandle(value);
 			lockCount = 0;
 		}
 		lockCount++;
@@ -537,7 +539,7 @@ internal unsafe partial class Module1
 		bool result = false;
 		if (IsLockCreated())
 		{
-			Monitor.Enter(fr());
+			Monitor.Enter(GetLockObject());
 			result = true;
 		}
 		return result;
@@ -550,7 +552,7 @@ internal unsafe partial class Module1
 		bool result = false;
 		if (IsLockCreated())
 		{
-			Monitor.Exit(fr());
+			Monitor.Exit(GetLockObject());
 			result = true;
 		}
 		return result;
@@ -567,18 +569,18 @@ internal unsafe partial class Module1
 	[DebuggerStepThrough]
 	internal static void ReleaseLockReference()
 	{
-		// fs runs only when the last reference is released.
+		// FreeLockHandle runs only when the last reference is released.
 		lockCount--;
 		if (lockCount == 0)
 		{
-			fs();
+			FreeLockHandle();
 		}
 	}
 
 	/// <summary>
-	/// 128 bytes hold 32 four-byte entries, matching the capacity 32 stored in bx. Begin and end
-	/// start at the same encoded pointer, which marks an empty list. Returns 0 and leaves the list
-	/// unset when no lock could be created.
+	/// 128 bytes hold 32 four-byte entries, matching the capacity 32 stored in __exit_list_size.
+	/// Begin and end start at the same encoded pointer, which marks an empty list. Returns 0 and
+	/// leaves the list unset when no lock could be created.
 	/// </summary>
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_m()
@@ -588,9 +590,9 @@ internal unsafe partial class Module1
 		if (InitializeLock() == flag)
 		{
 			IntPtr value = Marshal.AllocHGlobal(128);
-			bz = (delegate *<void>*)_encode_pointer(value.ToPointer());
-			ca = bz;
-			bx = 32u;
+			__onexitbegin_m = (delegate *<void>*)_encode_pointer(value.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;
@@ -659,18 +661,18 @@ internal unsafe partial class Module1
 
 	internal static unsafe void RegisterAtExit()
 	{
-		_atexit_m(&gm);
+		_atexit_m(&DestroyGlobalRsaMath);
 	}
 
 	/// <summary>
 	/// The object begins with three number pointers at offsets 0, 4 and 8. Each is released through
-	/// gy, with the object itself passed as the MyBCMath.
+	/// FreeNumber, with the object itself passed as the MyBCMath.
 	/// </summary>
 	internal static unsafe void DestroyRsaMath(RSABCMath* t)
 	{
-		gy((MyBCMath*)t, (bc_struct**)t);
-		gy((MyBCMath*)t, (bc_struct**)((byte*)t + 4));
-		gy((MyBCMath*)t, (bc_struct**)((byte*)t + 8));
+		FreeNumber((MyBCMath*)t, (bc_struct**)t);
+		FreeNumber((MyBCMath*)t, (bc_struct**)((byte*)t + 4));
+		FreeNumber((MyBCMath*)t, (bc_struct**)((byte*)t + 8));
 	}
 
 	/// <summary>
@@ -690,10 +692,10 @@ internal unsafe partial class Module1
 	internal static unsafe ByteArray* AssignByteArray(ByteArray* t, ByteArray* right)
 	{
 		// Assigning an array to itself is skipped, so its buffer is never both source and target
-		// of gw.
+		// of AssignBytes.
 		if (right != t)
 		{
-			gw(t, (sbyte*)*(int*)right, *(int*)((byte*)right + 4));
+			AssignBytes(t, (sbyte*)*(int*)right, *(int*)((byte*)right + 4));
 		}
 		return t;
 	}
@@ -717,7 +719,7 @@ internal unsafe partial class Module1
 				while (*ptr != 0);
 			}
 			int length = (int)(ptr - right);
-			gw(t, right, length);
+			AssignBytes(t, right, length);
 		}
 		else
 		{
@@ -763,7 +765,7 @@ internal unsafe partial class Module1
 		sbyte* ptr = strchr(str, 46);
 		if (ptr == null)
 		{
-			ha(t, num, str, 0);
+			ParseNumber(t, num, str, 0);
 		}
 		else
 		{
@@ -778,7 +780,7 @@ internal unsafe partial class Module1
 				while (*ptr3 != 0);
 			}
 			int scale = (int)(ptr3 - ptr2);
-			ha(t, num, str, scale);
+			ParseNumber(t, num, str, scale);
 		}
 	}
 
@@ -876,7 +878,7 @@ internal unsafe partial class Module1
 	internal static unsafe void SimpleMultiply(MyBCMath* t, bc_struct* n1, int n1len, bc_struct* n2, int n2len, bc_struct** prod, int full_scale)
 	{
 		int num = n2len + n1len + 1;
-		bc_struct* val = hc(t, num, 0);
+		bc_struct* val = NewNumber(t, num, 0);
 		*(int*)prod = (int)val;
 		// Both operand walks start at their last digit and move toward the first.
 		sbyte* ptr = (sbyte*)*(int*)((byte*)n1 + 20) + n1len - 1;

@@ -109,7 +109,7 @@ public unsafe class DataTests
     [Fact]
     public void ResolveFunctionPointerGivesTheEntryPoint()
     {
-        MethodInfo method = typeof(Module1).GetMethod("el", BindingFlags.Static | BindingFlags.NonPublic);
+        MethodInfo method = typeof(Module1).GetMethod("HasPerProcessInitializers", BindingFlags.Static | BindingFlags.NonPublic);
         delegate*<void*> token = (delegate*<void*>)method.MetadataToken;
         Assert.Equal(method.MethodHandle.GetFunctionPointer(), (System.IntPtr)Module1.ResolveFunctionPointer(token));
     }

@@ -21,9 +21,9 @@ public unsafe class ModuleTests
     {
         new Selmenex();
         Assert.Equal(1, Module1.initializedFlag);
-        Assert.Equal(1, Module1.bq);
+        Assert.Equal(1, Module1.domainCount);
         Assert.True(Module1.IsLockCreated());
-        Assert.Equal(sizeof(void*), (byte*)Module1._decode_pointer(Module1.ca) - (byte*)Module1._decode_pointer(Module1.bz));
+        Assert.Equal(sizeof(void*), (byte*)Module1._decode_pointer(Module1.__onexitend_m) - (byte*)Module1._decode_pointer(Module1.__onexitbegin_m));
     }
 
     [Fact]
@@ -43,7 +43,7 @@ public unsafe class ModuleTests
                     Assert.Equal(0, Module1._atexit_m(&First));
                 }
                 Assert.Equal(0, Module1._atexit_m(&Second));
-                Assert.Equal(64u, Module1.bx);
+                Assert.Equal(64u, Module1.__exit_list_size);
                 ran.Clear();
 
                 Module1.DomainUnload(null, null);
@@ -51,12 +51,12 @@ public unsafe class ModuleTests
             }
             Assert.Equal(2, ran[0]);
             Assert.Equal(21, ran.Count);
-            Assert.Equal(0, Module1.bq);
+            Assert.Equal(0, Module1.domainCount);
             Assert.False(Module1.IsLockCreated());
 
             Module1.DomainUnload(null, null);
             Assert.Equal(21, ran.Count);
-            Assert.Equal(0, Module1.bq);
+            Assert.Equal(0, Module1.domainCount);
         }
         finally
         {
@@ -72,7 +72,7 @@ public unsafe class ModuleTests
             Module1.Initialize(&support);
             Module1.DestroyLanguageSupport(&support);
         }
-        Assert.Equal(1, Module1.bq);
+        Assert.Equal(1, Module1.domainCount);
         Assert.True(Module1.IsLockCreated());
     }
 
@@ -93,14 +93,14 @@ public unsafe class ModuleTests
             Assert.True(Module1.CheckNativeReason());
 
             Assert.False(Module1.IsInitializationNeeded());
-            Module1.bn = false;
+            Module1.perProcessInitialized = false;
             Assert.True(Module1.IsInitializationNeeded());
         }
         finally
         {
             Module1.__native_dllmain_reason = uint.MaxValue;
             Module1.__native_vcclrit_reason = uint.MaxValue;
-            Module1.bn = true;
+            Module1.perProcessInitialized = true;
         }
     }
 }
