@@ -88,30 +88,30 @@ internal unsafe partial class Module1
 		{
 			ThrowModuleLoadException("The C++ module failed to load during a native DllMain call.\n");
 		}
-		domainFlag = AppDomain.CurrentDomain.IsDefaultAppDomain();
+		defaultDomainFlag = AppDomain.CurrentDomain.IsDefaultAppDomain();
 		if (IsInitializationNeeded())
 		{
-			progressStateA = CrtImplementationDetails.Progress.State.Started;
+			defaultDomainProgress = CrtImplementationDetails.Progress.State.Started;
 			InitializeDefaultDomain(t);
-			progressStateA = CrtImplementationDetails.Progress.State.Finished;
+			defaultDomainProgress = CrtImplementationDetails.Progress.State.Finished;
 		}
 		if (HasPerProcessInitializers() && !perProcessInitialized)
 		{
 			SetHandleTarget((gcroot*)t, "The C++ module failed to load during process initialization.\n");
-			progressStateB = CrtImplementationDetails.Progress.State.Started;
+			perProcessProgress = CrtImplementationDetails.Progress.State.Started;
 			_initatexit_m();
 			RegisterAtExit();
 			perProcessInitialized = true;
-			progressStateB = CrtImplementationDetails.Progress.State.Finished;
+			perProcessProgress = CrtImplementationDetails.Progress.State.Finished;
 		}
 		SetHandleTarget((gcroot*)t, "The C++ module failed to load during appdomain initialization.\n");
-		progressStateC = CrtImplementationDetails.Progress.State.Started;
+		appDomainProgress = CrtImplementationDetails.Progress.State.Started;
 		_initatexit_app_domain();
-		progressStateC = CrtImplementationDetails.Progress.State.Finished;
+		appDomainProgress = CrtImplementationDetails.Progress.State.Finished;
 		initializedFlag = 1;
-		progressStateD = CrtImplementationDetails.Progress.State.Started;
+		unloadRegistrationProgress = CrtImplementationDetails.Progress.State.Started;
 		RegisterUnloadEvents(t);
-		progressStateD = CrtImplementationDetails.Progress.State.Finished;
+		unloadRegistrationProgress = CrtImplementationDetails.Progress.State.Finished;
 	}
 
 	[DebuggerStepThrough]

@@ -12,17 +12,17 @@ internal unsafe partial class Module1
 	[FixedAddressValueType]
 	internal static int uninitializedFlag;
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State progressStateA;
+	internal static CrtImplementationDetails.Progress.State defaultDomainProgress;
 	[FixedAddressValueType]
-	internal static bool domainFlag;
+	internal static bool defaultDomainFlag;
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State progressStateB;
+	internal static CrtImplementationDetails.Progress.State perProcessProgress;
 	[FixedAddressValueType]
 	internal static int initializedFlag;
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State progressStateC;
+	internal static CrtImplementationDetails.Progress.State appDomainProgress;
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State progressStateD;
+	internal static CrtImplementationDetails.Progress.State unloadRegistrationProgress;
 	[FixedAddressValueType]
 	internal static unsafe void* lockHandle;
 	[FixedAddressValueType]
@@ -293,29 +293,29 @@ internal unsafe partial class Module1
 		uninitializedFlag = 0;
 	}
 
-	internal static void ResetDomainFlag()
+	internal static void ResetDefaultDomainFlag()
 	{
-		domainFlag = false;
+		defaultDomainFlag = false;
 	}
 
-	internal static void ResetProgressStateC()
+	internal static void ResetAppDomainProgress()
 	{
-		progressStateC = (CrtImplementationDetails.Progress.State)0;
+		appDomainProgress = (CrtImplementationDetails.Progress.State)0;
 	}
 
-	internal static void ResetProgressStateB()
+	internal static void ResetPerProcessProgress()
 	{
-		progressStateB = (CrtImplementationDetails.Progress.State)0;
+		perProcessProgress = (CrtImplementationDetails.Progress.State)0;
 	}
 
-	internal static void ResetProgressStateD()
+	internal static void ResetUnloadRegistrationProgress()
 	{
-		progressStateD = (CrtImplementationDetails.Progress.State)0;
+		unloadRegistrationProgress = (CrtImplementationDetails.Progress.State)0;
 	}
 
-	internal static void ResetProgressStateA()
+	internal static void ResetDefaultDomainProgress()
 	{
-		progressStateA = (CrtImplementationDetails.Progress.State)0;
+		defaultDomainProgress = (CrtImplementationDetails.Progress.State)0;
 	}
 
 	internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* t)
@@ -383,9 +383,9 @@ internal unsafe partial class Module1
 		{
 			// Same release order as DomainUnload; any failure here is reported together with the
 			// original load exception.
-			bool u = Interlocked.Decrement(ref domainCount) == 0;
+			bool last = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallback();
-			if (u) {
+			if (last) {
 				RunProcessExitCleanup();
 			}
 		}
@@ -403,14 +403,14 @@ internal unsafe partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* t)
 	{
-		bool flag = false;
+		bool incremented = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
 			// Each startup stage stores its own failure message in the handle, and the catch
 			// blocks report whichever was set last.
 			SetHandleTarget((gcroot*)t, "The C++ module failed to load.\n");
-			// The increment and the flag sit in a constrained finally so a thread abort cannot
+			// The increment and its flag sit in a constrained finally so a thread abort cannot
 			// land between them. Cleanup then decrements domainCount only when it really was
 			// incremented.
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -420,13 +420,13 @@ internal unsafe partial class Module1
 			finally
 			{
 				Interlocked.Increment(ref domainCount);
-				flag = true;
+				incremented = true;
 			}
 			RunStartupStages(t);
 		}
 		catch (Exception exception)
 		{
-			if (flag)
+			if (incremented)
 			{
 				// Undo the count taken above before reporting the load failure.
 				Cleanup(t, exception);
@@ -435,7 +435,7 @@ internal unsafe partial class Module1
 		}
 		catch
 		{
-			if (flag)
+			if (incremented)
 			{
 				Cleanup(t, null);
 			}
@@ -477,12 +477,12 @@ internal unsafe partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe gcroot* SetHandleTarget(gcroot* u, string t)
+	internal static unsafe gcroot* SetHandleTarget(gcroot* t, string target)
 	{
-		IntPtr value = new IntPtr(*(int*)u);
+		IntPtr value = new IntPtr(*(int*)t);
 		GCHandle gchandle = (GCHandle)value;
-		gchandle.Target = t;
-		return u;
+		gchandle.Target = target;
+		return t;
 	}
 
 	internal static unsafe string GetHandleTarget(gcroot* t)
@@ -915,17 +915,16 @@ internal unsafe partial class Module1
 					num7 = num3;
 				}
 				sbyte* j = ptr2 - num7;
-				// This holds n1's first-digit address, whatever the name says; the inner loop
-				// stops once ptr4 walks in front of it.
-				uint array_byte_len = (uint)(*(int*)((byte*)n1 + 20));
-				if ((nuint)ptr4 >= array_byte_len)
+				// n1's first-digit address: the inner loop stops once ptr4 walks in front of it.
+				uint n1First = (uint)(*(int*)((byte*)n1 + 20));
+				if ((nuint)ptr4 >= n1First)
 				{
 					while ((nuint)j <= (nuint)ptr2)
 					{
 						num2 = (int)(*ptr4) * (int)(*j) + num2;
 						j++;
 						ptr4--;
-						if ((nuint)ptr4 < array_byte_len)
+						if ((nuint)ptr4 < n1First)
 						{
 							break;
 						}

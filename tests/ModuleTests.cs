@@ -62,11 +62,11 @@ public unsafe class ModuleTests
         {
             Module1.ResetInitializedFlag();
             Module1.ResetUninitializedFlag();
-            Module1.ResetDomainFlag();
-            Module1.ResetProgressStateA();
-            Module1.ResetProgressStateB();
-            Module1.ResetProgressStateC();
-            Module1.ResetProgressStateD();
+            Module1.ResetDefaultDomainFlag();
+            Module1.ResetDefaultDomainProgress();
+            Module1.ResetPerProcessProgress();
+            Module1.ResetAppDomainProgress();
+            Module1.ResetUnloadRegistrationProgress();
             CrtImplementationDetails.LanguageSupport support;
             Module1.ConstructLanguageSupport(&support);
             Module1.Initialize(&support);
