@@ -53,13 +53,13 @@ internal unsafe partial class Module1
 	{
 		FreeNumber(t, num);
 		sbyte* ptr = str;
-		bool negative = *ptr == 45;
-		if (*ptr == 43 || *ptr == 45)
+		bool negative = *ptr == '-';
+		if (*ptr == '+' || *ptr == '-')
 		{
 			ptr++;
 		}
 		sbyte* start = ptr;
-		while (*ptr == 48)
+		while (*ptr == '0')
 		{
 			ptr++;
 		}
@@ -72,7 +72,7 @@ internal unsafe partial class Module1
 		bool anyDigit = ptr > start;
 		sbyte* fraction = ptr;
 		int digits = 0;
-		if (*ptr == 46)
+		if (*ptr == '.')
 		{
 			fraction = ++ptr;
 			while (isdigit(*ptr) != 0)
@@ -95,11 +95,11 @@ internal unsafe partial class Module1
 		sbyte* target = (sbyte*)*(int*)((byte*)result + 20) + (length == 0 ? 1 : 0);
 		for (int i = 0; i < length; i++)
 		{
-			*target++ = (sbyte)(integer[i] - 48);
+			*target++ = (sbyte)(integer[i] - '0');
 		}
 		for (int i = 0; i < digits; i++)
 		{
-			*target++ = (sbyte)(fraction[i] - 48);
+			*target++ = (sbyte)(fraction[i] - '0');
 		}
 		if (negative && IsZero(t, result) == 0)
 		{

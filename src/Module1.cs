@@ -264,10 +264,9 @@ internal unsafe partial class Module1
 	{
 		// True unless the dllmain reason is 0 or 1 while the vcclrit reason is still
 		// uint.MaxValue.
-		return (
-		        __native_dllmain_reason == uint.MaxValue ? 0 : 1) == 0 || 
-		        (__native_vcclrit_reason == uint.MaxValue ? 0 : 1) != 0 ||
-		         (__native_dllmain_reason == 1u ? 1 : 0) == 0 && (__native_dllmain_reason == 0u ? 1 : 0) == 0;
+		return __native_dllmain_reason == uint.MaxValue ||
+		        __native_vcclrit_reason != uint.MaxValue ||
+		        __native_dllmain_reason != 1u && __native_dllmain_reason != 0u;
 	}
 
 	internal static unsafe int DefaultDomainCallback(void *cookie)
@@ -280,7 +279,8 @@ internal unsafe partial class Module1
 	internal static bool IsInitializationNeeded()
 	{
 		return HasPerProcessInitializers() && !perProcessInitialized ||
-		        HasNativeInitializers() && !nativeInitialized && (int)__native_startup_state == 0;
+		        HasNativeInitializers() && !nativeInitialized &&
+		        __native_startup_state == __enative_startup_state.uninitialized;
 	}
 
 	internal static void ResetInitializedFlag()
@@ -300,22 +300,22 @@ internal unsafe partial class Module1
 
 	internal static void ResetAppDomainProgress()
 	{
-		appDomainProgress = (CrtImplementationDetails.Progress.State)0;
+		appDomainProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetPerProcessProgress()
 	{
-		perProcessProgress = (CrtImplementationDetails.Progress.State)0;
+		perProcessProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetUnloadRegistrationProgress()
 	{
-		unloadRegistrationProgress = (CrtImplementationDetails.Progress.State)0;
+		unloadRegistrationProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetDefaultDomainProgress()
 	{
-		defaultDomainProgress = (CrtImplementationDetails.Progress.State)0;
+		defaultDomainProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* t)
@@ -337,9 +337,9 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>
-	/// _cexit runs only if ranNativeStartup was set. The startup state goes back to 0 and
-	/// perProcessInitialized and nativeInitialized are cleared, so IsInitializationNeeded sees the
-	/// module as not started.
+	/// _cexit runs only if ranNativeStartup was set. The startup state goes back to uninitialized
+	/// and perProcessInitialized and nativeInitialized are cleared, so IsInitializationNeeded sees
+	/// the module as not started.
 	/// </summary>
 	internal static unsafe int ProcessExitCleanup(void* cookie)
 	{
@@ -348,7 +348,7 @@ internal unsafe partial class Module1
 		if (ranNativeStartup)
 		{
 			_cexit();
-			__native_startup_state = (__enative_startup_state)0;
+			__native_startup_state = __enative_startup_state.uninitialized;
 			ranNativeStartup = false;
 		}
 		nativeInitialized = false;
@@ -500,8 +500,7 @@ internal unsafe partial class Module1
 	{
 		if (lockHandle != null)
 		{
-			IntPtr value = new IntPtr(lockHandle);
-			return (ValueType)GCHandle.FromIntPtr(value);
+			return GCHandle.FromIntPtr(new IntPtr(lockHandle));
 		}
 		return null;
 	}
@@ -585,12 +584,10 @@ internal unsafe partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (InitializeLock() == flag)
+		if (InitializeLock())
 		{
-			IntPtr value = Marshal.AllocHGlobal(128);
-			__onexitbegin_m = (delegate *<void>*)_encode_pointer(value.ToPointer());
+			__onexitbegin_m = _encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
 			__onexitend_m = __onexitbegin_m;
 			__exit_list_size = 32u;
 			result = 1;
@@ -604,11 +601,9 @@ internal unsafe partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (InitializeLock() == flag)
+		if (InitializeLock())
 		{
-			IntPtr value = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate *<void>*)_encode_pointer(value.ToPointer());
+			__onexitbegin_app_domain = _encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}
@@ -646,7 +641,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static unsafe int GetLength(ByteArray* t)
 	{
-		 return *(int*)((byte*)t + 4);
+		return *(int*)((byte*)t + 4);
 	}
 
 	internal static unsafe sbyte* GetBuffer(ByteArray* t)
@@ -762,7 +757,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static unsafe void StringToNumber(MyBCMath* t, bc_struct** num, sbyte* str)
 	{
-		sbyte* ptr = strchr(str, 46);
+		sbyte* ptr = strchr(str, '.');
 		if (ptr == null)
 		{
 			ParseNumber(t, num, str, 0);
@@ -916,15 +911,15 @@ internal unsafe partial class Module1
 				}
 				sbyte* j = ptr2 - num7;
 				// n1's first-digit address: the inner loop stops once ptr4 walks in front of it.
-				uint n1First = (uint)(*(int*)((byte*)n1 + 20));
-				if ((nuint)ptr4 >= n1First)
+				sbyte* n1First = (sbyte*)*(int*)((byte*)n1 + 20);
+				if (ptr4 >= n1First)
 				{
-					while ((nuint)j <= (nuint)ptr2)
+					while (j <= ptr2)
 					{
-						num2 = (int)(*ptr4) * (int)(*j) + num2;
+						num2 = *ptr4 * *j + num2;
 						j++;
 						ptr4--;
-						if ((nuint)ptr4 < n1First)
+						if (ptr4 < n1First)
 						{
 							break;
 						}
@@ -974,9 +969,9 @@ internal unsafe partial class Module1
 		int num3 = *(int*)((byte*)num + 4);
 		if (num3 > 0)
 		{
-			while (num3 > 0 && num2 <= 214748364)
+			while (num3 > 0 && num2 <= int.MaxValue / 10)
 			{
-				num2 = (int)(*ptr) + num2 * 10;
+				num2 = *ptr + num2 * 10;
 				ptr++;
 				num3--;
 			}
@@ -1037,8 +1032,7 @@ internal unsafe partial class Module1
 		{
 			do
 			{
-				char ch = (char)array[i];
-				stringBuilder.Append(ch.ToString());
+				stringBuilder.Append((char)array[i]);
 				i++;
 			}
 			while (i < num);
