@@ -793,63 +793,63 @@ internal unsafe partial class Module1
 		}
 		else
 		{
-			int num = *(int*)((byte*)n1 + 4);
-			int num2 = *(int*)((byte*)n2 + 4);
+			int n1len = *(int*)((byte*)n1 + 4);
+			int n2len = *(int*)((byte*)n2 + 4);
 			// With equal signs, more integer digits means a larger magnitude, and the answer flips
 			// for negative numbers. This relies on the integer part having no leading zeros.
-			if (num != num2)
+			if (n1len != n2len)
 			{
-				result = ((num <= num2) ? ((*(int*)n1 == 0) ? -1 : 1) : ((*(int*)n1 == 0) ? 1 : -1));
+				result = ((n1len <= n2len) ? ((*(int*)n1 == 0) ? -1 : 1) : ((*(int*)n1 == 0) ? 1 : -1));
 			}
 			else
 			{
-				int num3 = *(int*)((byte*)n1 + 8);
-				int num4 = *(int*)((byte*)n2 + 8);
+				int n1scale = *(int*)((byte*)n1 + 8);
+				int n2scale = *(int*)((byte*)n2 + 8);
 				// Compare the integer digits plus the fraction digits both numbers share, left to
 				// right.
-				int num5 = (num3 > num4) ? num4 : num3;
-				int num6 = num + num5;
-				sbyte* ptr = (sbyte*)*(int*)((byte*)n1 + 20);
-				sbyte* ptr2 = (sbyte*)*(int*)((byte*)n2 + 20);
-				if (num6 > 0)
+				int minScale = (n1scale > n2scale) ? n2scale : n1scale;
+				int count = n1len + minScale;
+				sbyte* n1ptr = (sbyte*)*(int*)((byte*)n1 + 20);
+				sbyte* n2ptr = (sbyte*)*(int*)((byte*)n2 + 20);
+				if (count > 0)
 				{
-					while (*ptr == *ptr2)
+					while (*n1ptr == *n2ptr)
 					{
-						ptr++;
-						ptr2++;
-						num6--;
-						if (num6 <= 0)
+						n1ptr++;
+						n2ptr++;
+						count--;
+						if (count <= 0)
 						{
 							break;
 						}
 					}
 				}
-				if (num6 != 0)
+				if (count != 0)
 				{
-					result = ((*ptr <= *ptr2) ? ((*(int*)n1 == 0) ? -1 : 1) : ((*(int*)n1 == 0) ? 1 : -1));
+					result = ((*n1ptr <= *n2ptr) ? ((*(int*)n1 == 0) ? -1 : 1) : ((*(int*)n1 == 0) ? 1 : -1));
 				}
 				else
 				{
 					// After a tie, only a non-zero digit in the longer fraction decides. Trailing
 					// zeros do not, so 12.50 and 12.5 compare equal.
-					if (num3 > num4)
+					if (n1scale > n2scale)
 					{
-						for (num6 = num3 - num4; num6 > 0; num6--)
+						for (count = n1scale - n2scale; count > 0; count--)
 						{
-							sbyte digit = *ptr;
-							ptr++;
+							sbyte digit = *n1ptr;
+							n1ptr++;
 							if (digit != 0)
 							{
 								return (*(int*)n1 == 0) ? 1 : -1;
 							}
 						}
 					}
-					else if (num3 < num4)
+					else if (n1scale < n2scale)
 					{
-						for (num6 = num4 - num3; num6 > 0; num6--)
+						for (count = n2scale - n1scale; count > 0; count--)
 						{
-							sbyte digit = *ptr2;
-							ptr2++;
+							sbyte digit = *n2ptr;
+							n2ptr++;
 							if (digit != 0)
 							{
 								return (*(int*)n1 == 0) ? -1 : 1;
@@ -872,69 +872,68 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static unsafe void SimpleMultiply(MyBCMath* t, bc_struct* n1, int n1len, bc_struct* n2, int n2len, bc_struct** prod, int full_scale)
 	{
-		int num = n2len + n1len + 1;
-		bc_struct* val = NewNumber(t, num, 0);
-		*(int*)prod = (int)val;
+		int prodlen = n2len + n1len + 1;
+		bc_struct* product = NewNumber(t, prodlen, 0);
+		*(int*)prod = (int)product;
 		// Both operand walks start at their last digit and move toward the first.
-		sbyte* ptr = (sbyte*)*(int*)((byte*)n1 + 20) + n1len - 1;
-		sbyte* ptr2 = (sbyte*)*(int*)((byte*)n2 + 20) + n2len - 1;
-		sbyte* ptr3 = (sbyte*)*(int*)((byte*)val + 20) + num - 1;
-		int num2 = 0;
-		int num3 = 0;
-		int i = num - 1;
-		if (0 < i)
+		sbyte* n1end = (sbyte*)*(int*)((byte*)n1 + 20) + n1len - 1;
+		sbyte* n2end = (sbyte*)*(int*)((byte*)n2 + 20) + n2len - 1;
+		sbyte* productDigit = (sbyte*)*(int*)((byte*)product + 20) + prodlen - 1;
+		int sum = 0;
+		int index = 0;
+		int columns = prodlen - 1;
+		if (0 < columns)
 		{
-			// num5 clamps the n1 offset so that j never starts before n2's first digit; num7
-			// clamps the n2 offset to n2len-1.
-			int num4 = 1 - n2len;
+			// n1Offset is clamped at 0 so that n1ptr never starts past n1's last digit, and n2Offset
+			// at n2len-1 so that n2ptr never starts before n2's first digit.
+			int n1Shift = 1 - n2len;
 			do
 			{
-				int num5;
-				if (0 <= num3 + num4)
+				int n1Offset;
+				if (0 <= index + n1Shift)
 				{
-					num5 = num3 + num4;
+					n1Offset = index + n1Shift;
 				}
 				else
 				{
-					num5 = 0;
+					n1Offset = 0;
 				}
-				int num6 = num5;
-				sbyte* ptr4 = ptr - num6;
-				int num7;
-				if (num3 > n2len - 1)
+				sbyte* n1ptr = n1end - n1Offset;
+				int n2Offset;
+				if (index > n2len - 1)
 				{
-					num7 = n2len - 1;
+					n2Offset = n2len - 1;
 				}
 				else
 				{
-					num7 = num3;
+					n2Offset = index;
 				}
-				sbyte* j = ptr2 - num7;
-				// n1's first-digit address: the inner loop stops once ptr4 walks in front of it.
+				sbyte* n2ptr = n2end - n2Offset;
+				// n1's first-digit address: the inner loop stops once n1ptr walks in front of it.
 				sbyte* n1First = (sbyte*)*(int*)((byte*)n1 + 20);
-				if (ptr4 >= n1First)
+				if (n1ptr >= n1First)
 				{
-					while (j <= ptr2)
+					while (n2ptr <= n2end)
 					{
-						num2 = *ptr4 * *j + num2;
-						j++;
-						ptr4--;
-						if (ptr4 < n1First)
+						sum = *n1ptr * *n2ptr + sum;
+						n2ptr++;
+						n1ptr--;
+						if (n1ptr < n1First)
 						{
 							break;
 						}
 					}
 				}
 				// Keep the low decimal digit and carry the rest into the next column.
-				int num8 = num2 / 10;
-				*ptr3 = (sbyte)(num2 - num8 * 10);
-				ptr3--;
-				num2 = num8;
-				num3++;
+				int carry = sum / 10;
+				*productDigit = (sbyte)(sum - carry * 10);
+				productDigit--;
+				sum = carry;
+				index++;
 			}
-			while (num3 < i);
+			while (index < columns);
 		}
-		*ptr3 = (sbyte)num2;
+		*productDigit = (sbyte)sum;
 	}
 
 	/// <summary>
@@ -964,33 +963,33 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static unsafe int NumberToLong(MyBCMath* t, bc_struct* num)
 	{
-		int num2 = 0;
-		sbyte* ptr = (sbyte*)*(int*)((byte*)num + 20);
-		int num3 = *(int*)((byte*)num + 4);
-		if (num3 > 0)
+		int value = 0;
+		sbyte* digits = (sbyte*)*(int*)((byte*)num + 20);
+		int remaining = *(int*)((byte*)num + 4);
+		if (remaining > 0)
 		{
-			while (num3 > 0 && num2 <= int.MaxValue / 10)
+			while (remaining > 0 && value <= int.MaxValue / 10)
 			{
-				num2 = *ptr + num2 * 10;
-				ptr++;
-				num3--;
+				value = *digits + value * 10;
+				digits++;
+				remaining--;
 			}
-			if (num3 > 0)
+			if (remaining > 0)
 			{
-				num2 = 0;
+				value = 0;
 			}
-			else if (num2 < 0)
+			else if (value < 0)
 			{
 				// The last step can wrap past int.MaxValue: 214748364 * 10 + 8 turns negative, so
 				// 2147483648 also gives 0.
-				num2 = 0;
+				value = 0;
 			}
 		}
 		if (*(int*)num != 0)
 		{
-			return -num2;
+			return -value;
 		}
-		return num2;
+		return value;
 	}
 
 	internal static unsafe void DeleteBuffer(std.aq* t)
