@@ -455,8 +455,9 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>
-	/// The handle value is stored in the first 4 bytes as an int, so this layout needs a 32-bit
-	/// process. The handle starts with a null target that SetHandleTarget fills in later.
+	/// The handle value is stored in the first 4 bytes as an int, so it must fit in 32 bits, as
+	/// Mono's small handle numbers do. The handle starts with a null target that SetHandleTarget
+	/// fills in later.
 	/// </summary>
 	[DebuggerStepThrough]
 	internal static unsafe gcroot* AllocHandle(gcroot* t)
